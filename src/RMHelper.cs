@@ -259,9 +259,7 @@ namespace TORLATIX.ValvaRia.RM
             }
             catch (Exception ex)
             {
-                // This entry is logged with the label "GetSourceFile", so upload errors appear
-                // under that name in the event log.
-                EventLog.WriteEntry("RMHelper", "GetSourceFile: Quelle '" + localPath + "' Ziel '" + server + "' Fehler: " + ex.Message, EventLogEntryType.Error, 0);
+                EventLog.WriteEntry("RMHelper", "PutFile: Quelle '" + localPath + "' Ziel '" + server + "' Fehler: " + ex.Message, EventLogEntryType.Error, 0);
                 result = ex.Message;
             }
             return result;
