@@ -120,8 +120,7 @@ namespace TORLATIX.ValvaRia.RM.Tests
         [Fact]
         public void CreateEnvironmentResolvesTheSystemConnection()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
+            string dir = Servers.Temp();
             string config = Path.Combine(dir, "test.cfg");
             string secret = Convert.ToBase64String(Encoding.UTF8.GetBytes("plain"));
             File.WriteAllText(config, "<Config><Connection ID=\"L1\"><Field>a</Field><Field>b</Field><Field>c</Field><Field>d</Field><Field>" + secret
