@@ -255,6 +255,7 @@ namespace TORLATIX.ValvaRia.RM
             {
                 StreamReader streamReader = new StreamReader(Path.Combine(m_programRoot, "ValvaRia2012.dat"));
                 string dateiPfad = streamReader.ReadLine();
+                streamReader.Close();
 
                 if (Directory.Exists(dateiPfad))
                     m_dataRoot = dateiPfad;
@@ -345,8 +346,9 @@ namespace TORLATIX.ValvaRia.RM
             // This loop resolves the system connection. A login id is looked up in the config, and
             // if it has an entry, the connection string is built from that entry. That replaces
             // any config_sys_connection value. If neither source gives a string, the login stored
-            // under LastConnection is taken and the loop runs again. It only exits once
-            // connectionString is non-empty.
+            // under LastConnection is taken and the loop runs again. It exits once
+            // connectionString is non-empty, or when LastConnection gives no other login to try;
+            // then no system connection is made.
             while (true)
             {
                 if(!string.IsNullOrEmpty(loginGUID))
@@ -370,7 +372,10 @@ namespace TORLATIX.ValvaRia.RM
                 }
 
                 //die LastConnection verwenden >> ggf. anzeigen und abfragen
-                loginGUID = BaseConfig.Scalar<string>(m_config.GetLogin("LastConnection"), 0);
+                string lastLogin = BaseConfig.Scalar<string>(m_config.GetLogin("LastConnection"), 0);
+                if (string.IsNullOrEmpty(lastLogin) || lastLogin == loginGUID)
+                    break;
+                loginGUID = lastLogin;
                 
             }
             
@@ -651,9 +656,9 @@ namespace TORLATIX.ValvaRia.RM
                     executionParameter.SetValue("process_state", ProcessState.failed.ToString());
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                executionParameter.SetValue("additional_information", "Exception while initialize method: ");
+                executionParameter.SetValue("additional_information", "Exception while initialize method: " + ex.Message);
                 executionParameter.SetValue("process_state", ProcessState.failed.ToString());
             }
 
@@ -826,7 +831,7 @@ namespace TORLATIX.ValvaRia.RM
 
                 errorMessage = logPosition + "; Message: " + e.Message + "; Exception: " + e.InnerException;
                 
-                Logger.LogError(logPosition, ex);
+                Logger.LogError(logPosition, e);
             }
             return errorMessage; 
         }

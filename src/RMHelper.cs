@@ -30,8 +30,8 @@ namespace TORLATIX.ValvaRia.RM
             List<string> result = new List<string>();
             try
             {
-                // Each FTP listing line is split on spaces, and the last field is taken as the
-                // file name.
+                // Each FTP listing line is split on spaces into at most nine fields, as in a Unix
+                // listing, and the last field, the rest of the line, is taken as the file name.
                 string[] elements = new[] {" "};
                 if (server.Contains("ftp://"))
                 {
@@ -49,8 +49,7 @@ namespace TORLATIX.ValvaRia.RM
                         // Strom laden
                         using (Stream stream = response.GetResponseStream())
                         {
-                           // The directory listing may hold lines in any format. A name with
-                           // spaces in it keeps only its last word, because of the split above.
+                           // The directory listing may hold lines in any format.
                            if (stream != null)
                            {
                                 using (StreamReader dirList = new StreamReader(stream, true))
@@ -58,18 +57,17 @@ namespace TORLATIX.ValvaRia.RM
                                     while (!dirList.EndOfStream)
                                     {
                                         string line = dirList.ReadLine();
-                                        if (line != null)
+                                        // An empty or blank line has no parts after the split and is skipped.
+                                        if (!string.IsNullOrWhiteSpace(line))
                                         {
-                                            // An empty line has no parts after the split, so
-                                            // GetUpperBound gives -1 and the indexer throws. The
-                                            // catch then makes the whole result null.
-                                            string[] parts = line.Split(elements, StringSplitOptions.RemoveEmptyEntries);
+                                            string[] parts = line.Split(elements, 9, StringSplitOptions.RemoveEmptyEntries);
                                             string fileName = server + parts[parts.GetUpperBound(0)];
                                             // extension is matched with a substring test against
                                             // the lower-case extension. Example: ".xml;.csv"
-                                            // accepts "a.XML". A null or empty extension accepts
-                                            // every entry, folders included.
-                                            if (string.IsNullOrEmpty(extension) || extension.Contains(Path.GetExtension(fileName).ToLower()))
+                                            // accepts "a.XML", while an entry without an extension
+                                            // is left out. A null or empty extension accepts every
+                                            // entry, folders included.
+                                            if (string.IsNullOrEmpty(extension) || (Path.GetExtension(fileName) != string.Empty && extension.Contains(Path.GetExtension(fileName).ToLower())))
                                             {
                                                 result.Add(fileName); // Name der Datei
                                             }
@@ -87,9 +85,8 @@ namespace TORLATIX.ValvaRia.RM
                     {
                         // pruefe den Pfad
                         var files = string.IsNullOrEmpty(user) ? Directory.GetFiles(server) : ImpersonateOperations.DirectoryGetFiles(server, user, pw);
-                        // Unlike the FTP branch, a null extension throws here, so the method
-                        // returns null instead of the full list.
-                        result.AddRange(files.Where(item => Path.GetExtension(item) != null && extension.Contains(Path.GetExtension(item).ToLower())));
+                        // As in the FTP branch, a null or empty extension accepts every file.
+                        result.AddRange(files.Where(item => string.IsNullOrEmpty(extension) || (Path.GetExtension(item) != string.Empty && extension.Contains(Path.GetExtension(item).ToLower()))));
                     }
                     else
                     {
@@ -137,18 +134,20 @@ namespace TORLATIX.ValvaRia.RM
                         using (Stream responseStream = response.GetResponseStream())
                         {
                             // Schreibe in eine temporäre Datei
-                            FileStream tempFileOut = File.Create(srcFn);
-                            const int BUFFER_SIZE = 32 * 1024;
-                            byte[] buffer = new byte[BUFFER_SIZE];
-                            int bytesRead;
-                            // The loop stops at end of stream. A null response stream leaves an
-                            // empty file behind.
-                            while (responseStream != null && (bytesRead = responseStream.Read(buffer, 0, buffer.Length)) > 0)
+                            using (FileStream tempFileOut = File.Create(srcFn))
                             {
-                                tempFileOut.Write(buffer, 0, bytesRead);
+                                const int BUFFER_SIZE = 32 * 1024;
+                                byte[] buffer = new byte[BUFFER_SIZE];
+                                int bytesRead;
+                                // The loop stops at end of stream. A null response stream leaves an
+                                // empty file behind.
+                                while (responseStream != null && (bytesRead = responseStream.Read(buffer, 0, buffer.Length)) > 0)
+                                {
+                                    tempFileOut.Write(buffer, 0, bytesRead);
+                                }
+                                // Dateistrom schliessen
+                                tempFileOut.Close();
                             }
-                            // Dateistrom schliessen
-                            tempFileOut.Close();
                         }
                     }
                 }
@@ -172,25 +171,25 @@ namespace TORLATIX.ValvaRia.RM
                         {
                             sid = identity.User;
                         }
-                        // Any IOException in this method, not only "file already exists", is
-                        // swallowed. The path is still returned, even though the file may be
-                        // missing or incomplete.
+                        // An IOException in this method, such as a missing source, is logged and
+                        // null is returned.
                         System.Security.AccessControl.FileSecurity sc = File.GetAccessControl(srcFn);
                         sc.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
                         File.SetAccessControl(srcFn, sc);
                     }
                 }
             }
-            catch (IOException)
+            catch (IOException ex)
             {
-                // Datei schon vorhanden
+                EventLog.WriteEntry("RMHelper", "GetSourceFile: Quelle '" + server + "' Ziel '" + srcFn + "' Fehler: " + ex.Message, EventLogEntryType.Error, 0);
+                srcFn = null;
             }
             catch (Exception ex)
             {
                 EventLog.WriteEntry("RMHelper", "GetSourceFile: Quelle '" + server + "' Ziel '" + srcFn + "' Fehler: " + ex.Message, EventLogEntryType.Error, 0);
             }
-            // The path is returned even after a logged failure, so callers cannot detect a failed
-            // download from this value.
+            // After another logged failure the path is still returned, so callers cannot detect
+            // that failure from this value.
             return srcFn;
         }
 
@@ -225,15 +224,17 @@ namespace TORLATIX.ValvaRia.RM
 
                     using (Stream requestStream = ftpRequest.GetRequestStream())
                     {
-                        FileStream fileStream = File.OpenRead(localPath);
-                        const int BUFFER_SIZE = 32 * 1024;
-                        byte[] buffer = new byte[BUFFER_SIZE];
-                        int read;
-                        while ((read = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                        using (FileStream fileStream = File.OpenRead(localPath))
                         {
-                            requestStream.Write(buffer, 0, read);
+                            const int BUFFER_SIZE = 32 * 1024;
+                            byte[] buffer = new byte[BUFFER_SIZE];
+                            int read;
+                            while ((read = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                            {
+                                requestStream.Write(buffer, 0, read);
+                            }
+                            fileStream.Close();
                         }
-                        fileStream.Close();
                     }
                 }
                 else
@@ -350,7 +351,9 @@ namespace TORLATIX.ValvaRia.RM
                 m.Body = content;
                 m.To.Add(reci);
                 client.Send(m);
+                m.Dispose();
             }
+            client.Dispose();
         }
     }
 }

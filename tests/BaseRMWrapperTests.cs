@@ -148,6 +148,13 @@ namespace TORLATIX.ValvaRia.RM.Tests
             Assert.Equal(Path.Combine(withString.DataRoot, "Projects"), withString.ProjectRoot);
 
             Assert.Equal("WCSystem:a;b;c;d;plain;f;g;h", run(new Dictionary<string, string>()).Connection);
+
+            // A LastConnection login without a stored connection, or none at all, leaves the wrapper without one.
+            foreach (string content in new[] { "<Config><Login Name=\"LastConnection\"><Value>L9</Value></Login></Config>", "<Config/>" })
+            {
+                File.WriteAllText(config, content);
+                Assert.True(System.Threading.Tasks.Task.Run(() => run(new Dictionary<string, string>())).Wait(10000));
+            }
             Directory.Delete(dir, true);
         }
 

@@ -94,17 +94,18 @@ namespace TORLATIX.ValvaRia.RM.Tests
         {
             string folder = Path.Combine(m_servers.Root, "list");
             Directory.CreateDirectory(folder);
-            foreach (string name in new[] { "a.xml", "b.csv", "c.txt" })
+            Directory.CreateDirectory(Path.Combine(m_servers.FtpRoot, "sub"));
+            foreach (string name in new[] { "a.xml", "b.csv", "c.txt", "my file.xml", "noext" })
             {
                 File.WriteAllText(Path.Combine(folder, name), name);
                 File.WriteAllText(Path.Combine(m_servers.FtpRoot, name), name);
             }
 
-            var expected = new[] { Path.Combine(folder, "a.xml"), Path.Combine(folder, "b.csv") };
+            var expected = new[] { Path.Combine(folder, "a.xml"), Path.Combine(folder, "b.csv"), Path.Combine(folder, "my file.xml") };
             Assert.Equal(expected, RMHelper.GetFileList(folder, null, null, ".xml;.csv").OrderBy(f => f));
             Assert.Equal(expected, RMHelper.GetFileList(folder, "user", "pw", ".xml;.csv").OrderBy(f => f));
             Assert.Null(RMHelper.GetFileList(Path.Combine(folder, "missing"), null, null, ".xml"));
-            Assert.Equal(new[] { m_servers.Ftp + "a.xml", m_servers.Ftp + "b.csv" },
+            Assert.Equal(new[] { m_servers.Ftp + "a.xml", m_servers.Ftp + "b.csv", m_servers.Ftp + "my file.xml" },
                 RMHelper.GetFileList(m_servers.Ftp, "anonymous", "x", ".xml;.csv").OrderBy(f => f));
         }
 
@@ -114,6 +115,7 @@ namespace TORLATIX.ValvaRia.RM.Tests
             string source = Path.Combine(m_servers.Root, "source.txt");
             File.WriteAllText(source, "content");
             Assert.Equal("content", Fetched(source));
+            Assert.Null(RMHelper.GetSourceFile(Path.Combine(m_servers.Root, "missing.txt"), null, null));
 
             Assert.Equal("", RMHelper.PutFile(m_servers.Ftp, "up.txt", source, "anonymous", "x"));
             Assert.Equal("content", File.ReadAllText(Path.Combine(m_servers.FtpRoot, "up.txt")));
