@@ -145,8 +145,6 @@ namespace TORLATIX.ValvaRia.RM
                                 {
                                     tempFileOut.Write(buffer, 0, bytesRead);
                                 }
-                                // Dateistrom schliessen
-                                tempFileOut.Close();
                             }
                         }
                     }
@@ -233,7 +231,6 @@ namespace TORLATIX.ValvaRia.RM
                             {
                                 requestStream.Write(buffer, 0, read);
                             }
-                            fileStream.Close();
                         }
                     }
                 }
