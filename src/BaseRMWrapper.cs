@@ -116,10 +116,10 @@ namespace TORLATIX.ValvaRia.RM
         {
             try
             {
-                RMEventHandlerProcessExecuted conditionChecked = ProcessExecuted;
+                RMEventHandlerProcessExecuted processExecuted = ProcessExecuted;
 
-                if (conditionChecked != null)
-                    conditionChecked(sender, message);
+                if (processExecuted != null)
+                    processExecuted(sender, message);
             }
             catch (Exception ex)
             {
@@ -160,10 +160,10 @@ namespace TORLATIX.ValvaRia.RM
         {
             try
             {
-                RMEventHandlerFailed resultChecked = Failed;
+                RMEventHandlerFailed failed = Failed;
 
-                if (resultChecked != null)
-                    resultChecked(sender, message, exception);
+                if (failed != null)
+                    failed(sender, message, exception);
             }
             catch (Exception ex)
             {
@@ -183,8 +183,6 @@ namespace TORLATIX.ValvaRia.RM
         {
             try
             {
-                RMEventHandlerMessage m_message = Message;
-
                 if (Message != null)
                     Message(sender, message);
             }
@@ -478,8 +476,8 @@ namespace TORLATIX.ValvaRia.RM
             catch (Exception ex)
             {
                 var method = MethodBase.GetCurrentMethod();
-                var logPostion = method.Module.FullyQualifiedName + ":" + method.ReflectedType + ":" + method.Name;
-                ProcessError(m_conditionCheckParameter, logPostion, ex);
+                var logPosition = method.Module.FullyQualifiedName + ":" + method.ReflectedType + ":" + method.Name;
+                ProcessError(m_conditionCheckParameter, logPosition, ex);
             }
             finally
             {
@@ -513,8 +511,8 @@ namespace TORLATIX.ValvaRia.RM
             catch (Exception ex)
             {
                 var method = MethodBase.GetCurrentMethod();
-                var logPostion = method.Module.FullyQualifiedName + ":" + method.ReflectedType + ":" + method.Name;
-                ProcessError(m_executionParameter, logPostion, ex);
+                var logPosition = method.Module.FullyQualifiedName + ":" + method.ReflectedType + ":" + method.Name;
+                ProcessError(m_executionParameter, logPosition, ex);
             }
             finally
             {
@@ -548,8 +546,8 @@ namespace TORLATIX.ValvaRia.RM
             catch (Exception ex)
             {
                 var method = MethodBase.GetCurrentMethod();
-                var logPostion = method.Module.FullyQualifiedName + ":" + method.ReflectedType + ":" + method.Name;
-                ProcessError(m_resultCheckParameter, logPostion, ex);
+                var logPosition = method.Module.FullyQualifiedName + ":" + method.ReflectedType + ":" + method.Name;
+                ProcessError(m_resultCheckParameter, logPosition, ex);
             }
             finally
             { 
@@ -671,12 +669,12 @@ namespace TORLATIX.ValvaRia.RM
 
                 executionParameter.SetValue("error_description", "");
                 var method = MethodBase.GetCurrentMethod();
-                var logPostion = method.Module.FullyQualifiedName + ":" + method.ReflectedType + ":" + method.Name;
+                var logPosition = method.Module.FullyQualifiedName + ":" + method.ReflectedType + ":" + method.Name;
 
                 // A failure found here is routed through ProcessError so that it is logged and
                 // Failed is raised with this parameter set. ProcessError overwrites
                 // additional_information and error_description again.
-                ProcessError(executionParameter, logPostion, new Exception(executionParameter.GetValue("additional_information", null) + ""));
+                ProcessError(executionParameter, logPosition, new Exception(executionParameter.GetValue("additional_information", null) + ""));
             }
 
             return executionParameter;
