@@ -199,35 +199,14 @@ namespace TORLATIX.ValvaRia.RM
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected void CreateEnvironment(System.Reflection.Assembly assembly)
         {
-            try
-            {
-                TORLATIX.Core.Core.Application.Copyright = TORLATIX.ValvaRia.RM.Properties.Resources.Copyright;
-            }
-            catch
-            {
-                TORLATIX.Core.Core.Application.Copyright = TORLATIX.ValvaRia.RM.Properties.Resources.Copyright;
-            }
-            try
-            {
-                TORLATIX.Core.Core.Application.Version = TORLATIX.ValvaRia.RM.Properties.Resources.Version;
-            }
-            catch
-            {
-                TORLATIX.Core.Core.Application.Version = TORLATIX.ValvaRia.RM.Properties.Resources.Version;
-            }
+            TORLATIX.Core.Core.Application.Copyright = TORLATIX.ValvaRia.RM.Properties.Resources.Copyright;
+            TORLATIX.Core.Core.Application.Version = TORLATIX.ValvaRia.RM.Properties.Resources.Version;
 
             TORLATIX.Core.Core.Application.Directory = Path.GetDirectoryName(assembly.Location);
 
             TORLATIX.Core.Core.Application.WorkstationName = System.Net.Dns.GetHostName();
 
-            try
-            {
-                TORLATIX.Core.Core.Application.ProgramID = Guid.Empty;
-            }
-            catch
-            {
-                TORLATIX.Core.Core.Application.ProgramID = Guid.Empty;
-            }
+            TORLATIX.Core.Core.Application.ProgramID = Guid.Empty;
             TORLATIX.Core.Core.Application.UserName = "VX";
 
             DirectoryInfo directory = new DirectoryInfo(TORLATIX.Core.Core.Application.Directory);
