@@ -662,7 +662,7 @@ namespace TORLATIX.ValvaRia.RM
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static string buildMethodInfo(string nameOfMethod, ParameterInfo[] paramInfo)
         {
-            string strParameter = String.Empty; ;
+            string strParameter = String.Empty;
             string strReturn = "void";
 
             foreach (ParameterInfo info in paramInfo)

@@ -19,7 +19,6 @@ namespace TORLATIX.ValvaRia.RM
         public RMParameter()
         {
             this.m_values = new List<RMParameterEntry>();
-            m_values = new List<RMParameterEntry>();
 
 
         }
@@ -120,7 +119,7 @@ namespace TORLATIX.ValvaRia.RM
                 string value = m_values.Find(x => x.EntryName.Equals(key)).EntryValue as string;
                 // Only the exact string "1" reads as true. "true", "yes" or a non-string value
                 // give false, not the default. The default applies only when the key is absent.
-                return value != null && value == "1" ? true : false;
+                return value == "1";
             }
             return _default;
         }
